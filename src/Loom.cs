@@ -84,8 +84,8 @@ internal static class Loom
             bool sees = dist < Far && Phantoms.OnScreen(at, -0.03f) && Phantoms.ClearLine(at, spawned.transform);
             bool mine = shadow.playerTarget == PlayerAvatar.instance && HuntState(state);
 
-            if (changed && state == EnemyShadow.State.Leaving && (sees || mine)) Leaves();
-            if (changed && state == EnemyShadow.State.Stunned && (sees || mine))
+            if (changed && state == EnemyShadow.State.Leaving && (sees || shadow.playerTarget == PlayerAvatar.instance)) Leaves();
+            if (changed && state == EnemyShadow.State.Stunned && (sees || shadow.playerTarget == PlayerAvatar.instance))
                 Plugin.Note("loom: stunned, its drone sags");
 
             // Louder the closer it is; a hunt is heard from farther off.

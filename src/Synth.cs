@@ -508,7 +508,7 @@ internal static class Synth
         if (how == 0) return Dark(Speed(Rumble(r, true), 0.75), 50);
         var noise = Rumble(r, true);
         Even(noise);
-        var body = Buffer(noise.Length / (double)Rate);
+        var body = new float[noise.Length];
         if (how == 1)
         {
             Sines(body, x => Note(p, 1, 0), new[] { 1.0, 1.01, 0.5 }, new[] { 0.5, 0.45, 0.4 },

@@ -86,6 +86,9 @@ public class LevelGenerator : MonoBehaviour
 
     void Awake() => Instance = this;
 
+    // The game builds a level over some frames; this one is done from the frame after it was asked for.
+    void Update() => Generated = true;
+
     // Not the game's call: builds a level as the game would, in place of the one before.
     public static LevelGenerator Generate(string levelName, int teammates = 0)
     {
@@ -102,7 +105,6 @@ public class LevelGenerator : MonoBehaviour
         level.Players(teammates);
         GameManager.instance.multiplayer = teammates > 0;
         GameDirector.instance.currentState = GameDirector.gameState.Main;
-        level.Generated = true;
         return level;
     }
 
