@@ -83,7 +83,6 @@ public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 public class Collider : Component
 {
     public bool enabled { get; set; } = true;
-    public bool isTrigger { get; set; }
 }
 
 public class BoxCollider : Collider
@@ -136,7 +135,6 @@ public static class Physics
         foreach (var box in Object.FindObjectsByType<BoxCollider>(FindObjectsSortMode.None))
         {
             if (!box.enabled || (layerMask & 1 << box.gameObject.layer) == 0) continue;
-            if (box.isTrigger && triggers == QueryTriggerInteraction.Ignore) continue;
             if (box.Enter(origin, dir, out float d) && d <= maxDistance)
                 hits.Add(new RaycastHit { collider = box, distance = d, point = origin + dir * d });
         }

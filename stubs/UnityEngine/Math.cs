@@ -77,16 +77,6 @@ public struct Quaternion
         AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
     public static Quaternion Euler(Vector3 angles) => Euler(angles.x, angles.y, angles.z);
 
-    // Z along forward and Y as near to up as it can be.
-    public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
-    {
-        var f = forward.normalized;
-        float yaw = MathF.Atan2(f.x, f.z) * Mathf.Rad2Deg;
-        float pitch = -MathF.Asin(Mathf.Clamp(f.y, -1f, 1f)) * Mathf.Rad2Deg;
-        return Euler(pitch, yaw, 0f);
-    }
-    public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
-
     public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
 
     public static Quaternion operator *(Quaternion a, Quaternion b) => new(

@@ -94,7 +94,6 @@ public class GameObject : Object
     }
 
     public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-    public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.Tree(includeInactive).OfType<T>().ToArray();
 
     internal void DestroyTree()
@@ -116,7 +115,6 @@ public class Component : Object
 
     public bool CompareTag(string value) => gameObject.CompareTag(value);
     public T GetComponent<T>() => gameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => gameObject.GetComponent(type);
     public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
     public Component GetComponentInChildren(Type type, bool includeInactive = false) =>
         transform.Tree(includeInactive).FirstOrDefault(type.IsInstanceOfType);
