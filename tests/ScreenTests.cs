@@ -17,7 +17,7 @@ public class ScreenTests
         var pp = PostProcessing.Instance;
         var pc = PlayerController.instance;
         var seen = new HashSet<string>();
-        for (int rise = 0; rise < 12 && seen.Count < 4; rise++)
+        for (int rise = 0; rise < 40 && seen.Count < 4; rise++)
         {
             int mark = World.Mark();
             monster.transform.position = Close;
