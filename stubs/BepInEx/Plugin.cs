@@ -43,7 +43,6 @@ public class BepInDependency : Attribute
 public class PluginInfo
 {
     public BaseUnityPlugin Instance { get; internal set; }
-    public BepInPluginAttribute Metadata { get; internal set; }
 }
 
 public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
@@ -54,14 +53,12 @@ public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
     {
         var meta = GetType().GetCustomAttribute<BepInPluginAttribute>()
             ?? throw new InvalidOperationException(GetType().Name + " has no BepInPlugin attribute.");
-        Info = new PluginInfo { Instance = this, Metadata = meta };
         Logger = new ManualLogSource(meta.Name);
         string folder = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
         Config = new ConfigFile(Path.Combine(folder, meta.GUID + ".cfg"));
-        Chainloader.PluginInfos[meta.GUID] = Info;
+        Chainloader.PluginInfos[meta.GUID] = new PluginInfo { Instance = this };
     }
 
     protected ManualLogSource Logger { get; }
     public ConfigFile Config { get; }
-    public PluginInfo Info { get; }
 }

@@ -165,7 +165,6 @@ public class AudioScare : MonoBehaviour
     public static AudioScare instance;
     public AudioSource source;
     public AudioClip soft;
-    public int softPlays;
 
     void Awake()
     {
@@ -177,6 +176,5 @@ public class AudioScare : MonoBehaviour
     public void PlaySoft()
     {
         source.PlayOneShot(soft, 1f);
-        softPlays++;
     }
 }
