@@ -98,7 +98,6 @@ internal static class Dread
             // Outside a level, tension drains at one unit per second instead of dropping at once.
             Tension = Mathf.MoveTowards(Tension, 0f, Time.deltaTime);
             Seen.Clear();
-            levelId = 0;
             Crouched = LastAlive = false;
             // Minus one means the first health reading after coming back is a baseline, not a hit.
             lastHealth = -1;

@@ -333,8 +333,9 @@ namespace GallaZo
 			ticks++;
 			spinReady = Time.time + Dread.Wait(180f, 360f);
 			Plugin.Note($"turned round: a faint tick behind you ({ticks} this level)");
-			// The played clip is let go and a new one requested, so Body takes a fresh tick for
-			// the next time.
+			// The played clip is destroyed once it has played and a new one requested, so Body
+			// takes a fresh tick for the next time.
+			UnityEngine.Object.Destroy(tickClip, tickClip.length);
 			tickClip = null;
 			Synth.Want("tick");
 			calmSince = Time.time;

@@ -27,6 +27,14 @@ public class TeamTests
         Assert.True(World.UntilLogged(mark, "saw a dead teammate: glass", 10f));
         Assert.NotNull(Playing("sytevel glass"));
 
+        // A moment out of play is no new level: the death is not told again.
+        mark = World.Mark();
+        player.isDisabled = true;
+        World.Frames(1f);
+        player.isDisabled = false;
+        World.Frames(10f, 1f);
+        Assert.DoesNotContain(World.Since(mark), l => l.Contains("a teammate died") || l.Contains("saw a dead teammate"));
+
         // Once it is quiet again the last one standing walks off. With no phantoms the break is a
         // sound of its own.
         Plugin.PhantomSounds.Value = Plugin.PhantomFigures.Value = Plugin.LightFlicker.Value = false;

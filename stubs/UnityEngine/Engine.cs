@@ -19,13 +19,14 @@ public static class EngineLoop
     internal static readonly List<MonoBehaviour> behaviours = new();
     static readonly Dictionary<(Type, string), MethodInfo> messages = new();
 
-    // Advances the clock, runs Update on every active, enabled behaviour in the order they were
-    // added, and moves playing sounds on.
+    // Advances the clock, destroys what is due, runs Update on every active, enabled behaviour in
+    // the order they were added, and moves playing sounds on.
     public static void Step(float seconds)
     {
         Time.deltaTime = seconds;
         Time.time += seconds;
         Time.unscaledTime += seconds;
+        Object.DestroyDue();
         behaviours.RemoveAll(b => b.destroyed);
         foreach (var b in behaviours.ToArray())
             if (!b.destroyed && b.enabled && b.gameObject.activeInHierarchy) Message(b, "Update");

@@ -42,6 +42,15 @@ public class Object
         }
     }
 
+    // Destroyed by the first frame step at or after t seconds from now.
+    public static void Destroy(Object o, float t) => later.Add((o, Time.time + t));
+    static readonly List<(Object o, float at)> later = new();
+
+    internal static void DestroyDue()
+    {
+        foreach (var due in later.Where(d => d.at <= Time.time).ToArray()) { later.Remove(due); Destroy(due.o); }
+    }
+
     // There are no scene loads here, so nothing is ever unloaded.
     public static void DontDestroyOnLoad(Object target) { }
 
