@@ -215,7 +215,7 @@ internal static class Dread
             if (Time.time - sprintedAt > 2f) return;
             escapeStart = Time.time;
             // Lasts a while, unless the player gets their breath back first.
-            escapeEnd = Time.time + Random.Range(FarMetres, 28f);
+            escapeEnd = Time.time + Random.Range(18f, 28f);
             // Zero makes the first beat fire on the frame the escape starts.
             beatTimer = 0f;
             Plugin.Note($"heartbeat: ran from a monster, stamina {stamina:0%}");

@@ -16,14 +16,12 @@ namespace GallaZo
 	internal static class Score
 	{
 		/// <summary>
-		/// Scales every score volume, and Fade also uses it as the fade-out time in seconds for a
-		/// leaving voice, so changing it changes both.
+		/// Scales every score volume.
 		/// </summary>
 		private const float Gain = 0.7f;
 		private const float Gap = 4f;
 		/// <summary>
-		/// Used as seconds between meetings and before "still watching", and by Hiding as a
-		/// distance in metres.
+		/// Seconds between meetings and before "still watching".
 		/// </summary>
 		private const float EncounterGap = 10f;
 
@@ -224,7 +222,7 @@ namespace GallaZo
 				return false;
 			}
 			// A monster still in sight or near keeps you hidden; otherwise count how long it has been gone.
-			if (threat || Dread.NearAny < EncounterGap) hideLostAt = 0f;
+			if (threat || Dread.NearAny < 10f) hideLostAt = 0f;
 			else if (hideLostAt <= 0f) hideLostAt = Time.time;
 			float gone = hideLostAt > 0f ? Time.time - hideLostAt : 0f;
 			if (!Dread.Crouched)
@@ -716,7 +714,7 @@ namespace GallaZo
 			return false;
 		}
 
-		// A leaving voice fades out over Gain seconds, others move over 1.5 (3 outdoors), and a
+		// A leaving voice fades out over 0.7 seconds, others move over 1.5 (3 outdoors), and a
 		// sighting voice fades once nothing has been seen for a few seconds.
 		private static void Fade(Voice[] pool, float gain)
 		{
@@ -728,7 +726,7 @@ namespace GallaZo
 					!Dread.Active || v.leaving ? 0f :
 					v.tie == Tie.Sight ? (Time.time - lastSeen < 3f ? 1f : 0f) :
 					v.tie == Tie.Outdoors ? (Dread.Outdoors ? 1f : 0f) : 1f;
-				float speed = v.leaving ? Gain : v.tie == Tie.Outdoors ? 3f : 1.5f;
+				float speed = v.leaving ? 0.7f : v.tie == Tie.Outdoors ? 3f : 1.5f;
 				v.fade = Mathf.MoveTowards(v.fade, wanted, Time.deltaTime / speed);
 				v.source.volume = v.level * v.fade * gain;
 				// Fully faded voices are stopped and their clip destroyed.
