@@ -8,7 +8,7 @@ namespace GallaZo
 	internal class Gesture
 	{
 		/// <summary>
-		/// Score reads data.Length / 32000 as the gesture's length in seconds.
+		/// Score reads data.Length / Synth.Rate as the gesture's length in seconds.
 		/// </summary>
 		internal float[] data;
 		internal string kind;

@@ -659,10 +659,10 @@ namespace GallaZo
 			Gesture g = Synth.Take(m.next);
 			if (g == null) { if (!Synth.Pending(m.next)) Synth.Want(m.next); return 0f; }
 			Start(pool, m, g, level, tie, pan, why);
-			// data.Length / 32000 is read as seconds: a 64000-long gesture is 2 s, and the next
+			// data.Length / Synth.Rate is read as seconds: a 64000-long gesture is 2 s, and the next
 			// place sound waits 6 s.
-			placeAt = Time.time + 4f + g.data.Length / 32000f;
-			return g.data.Length / 32000f;
+			placeAt = Time.time + 4f + g.data.Length / (float)Synth.Rate;
+			return g.data.Length / (float)Synth.Rate;
 		}
 
 		// Takes a free voice, otherwise one that is already leaving, never one still playing.
@@ -695,7 +695,7 @@ namespace GallaZo
 			m.last = g.kind;
 			// The next kind is armed and requested right away, so it is ready before it is needed.
 			Arm(m);
-			Plugin.Note($"{why}: {g.kind} ({g.data.Length / 32000f:0} s)");
+			Plugin.Note($"{why}: {g.kind} ({g.data.Length / (float)Synth.Rate:0} s)");
 			return true;
 		}
 
