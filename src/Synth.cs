@@ -328,14 +328,13 @@ internal static class Synth
         var fall = R(r, 7, 14);
         // x^1.8 keeps the start nearly level. For example, a fall of 12 ends an octave down.
         Func<double, double> pitch = x => Math.Pow(2, -fall * Math.Pow(x, 1.8) / 12);
-        // Bow takes these two as tilt (1.1–1.3) and grit (0.25–0.4).
-        var attack = R(r, 1.1, 1.3);
-        var release = R(r, 0.25, 0.4);
-        Bow(data, 0, data.Length, x => hz * pitch(x), x => Env(x, 0.15, 0.5), attack, release, 1.0, r);
+        var tilt = R(r, 1.1, 1.3);
+        var grit = R(r, 0.25, 0.4);
+        Bow(data, 0, data.Length, x => hz * pitch(x), x => Env(x, 0.15, 0.5), tilt, grit, 1.0, r);
         if (r.NextDouble() < 0.5)
         {
             var second = hz * Math.Pow(2, 1.0 / 12);
-            Bow(data, 0, data.Length, x => second * pitch(x), x => Env(x, 0.3, 0.5), attack, release, 0.6, r);
+            Bow(data, 0, data.Length, x => second * pitch(x), x => Env(x, 0.3, 0.5), tilt, grit, 0.6, r);
         }
         Body(data, r, 0.3);
         return data;
@@ -585,12 +584,12 @@ internal static class Synth
             {
                 var u = i / (double)len;
                 var t = i / (double)Rate;
-                var window_ = Math.Sin(Math.PI * u);
+                var window = Math.Sin(Math.PI * u);
                 var mod = 1 - depth * (0.5 + 0.5 * Math.Sin(2 * Math.PI * shiver * t));
                 // The phase is accumulated because the pitch sinks 'sink' semitones across each
                 // group.
                 phase += 2 * Math.PI * f * Math.Pow(2, -sink * u / 12) / Rate;
-                data[start + i] += (float)(0.20 * window_ * window_ * mod * Math.Sin(phase));
+                data[start + i] += (float)(0.20 * window * window * mod * Math.Sin(phase));
             }
             // Each group starts 2–7% higher than the last.
             f *= 1 + R(r, 0.02, 0.07);
@@ -742,9 +741,9 @@ internal static class Synth
             {
                 var u = i / (double)len;
                 var t = i / (double)Rate;
-                var window_ = Math.Sin(Math.PI * u);
+                var window = Math.Sin(Math.PI * u);
                 var mod = 1 - depth * (0.5 + 0.5 * Math.Sin(2 * Math.PI * shiver * t));
-                data[start + i] += (float)(0.20 * window_ * window_ * mod * Math.Sin(2 * Math.PI * f * t + phase));
+                data[start + i] += (float)(0.20 * window * window * mod * Math.Sin(2 * Math.PI * f * t + phase));
             }
             f *= 1 + R(r, 0.02, 0.07);
         }
@@ -789,11 +788,11 @@ internal static class Synth
     private static float[] Creak(Random r)
     {
         var events = r.NextDouble() < 0.35 ? 2 : 1;
-        var at = new double[events];
-        var date = new double[events];
+        var lengths = new double[events];
+        var starts = new double[events];
         var t = 0.05;
-        // 'date' holds each creak's start and 'at' its length, in seconds.
-        for (var i = 0; i < events; i++) { date[i] = t; at[i] = i == 0 ? R(r, 1.2, 3.2) : R(r, 0.6, 1.5); t += at[i] + R(r, 0.3, 1.2); }
+        // Each creak's start and length, in seconds.
+        for (var i = 0; i < events; i++) { starts[i] = t; lengths[i] = i == 0 ? R(r, 1.2, 3.2) : R(r, 0.6, 1.5); t += lengths[i] + R(r, 0.3, 1.2); }
         var data = Buffer(t + 0.5);
         var hz = R(r, 140, 320);
         var off = hz * R(r, 2.1, 2.6);
@@ -801,7 +800,7 @@ internal static class Synth
         var a1 = 2 * Math.Sin(Math.PI * off / Rate);
         double b0 = 0, b1 = 0;
         double n0 = 0, n1 = 0;
-        var slopes = new double[data.Length];
+        var clicks = new double[data.Length];
         for (var i = 0; i < events; i++)
         {
             var start = R(r, 8, 19);
@@ -809,23 +808,23 @@ internal static class Synth
             // Swapped half the time, so the clicks either speed up or slow down.
             if (r.NextDouble() < 0.5) (start, end) = (end, start);
             var shake = new Wander(r, 0.08);
-            var from = (int)(date[i] * Rate);
-            var seconds = (int)(at[i] * Rate);
-            var steady = 0.0;
-            for (var k = 0; k < seconds && from + k < data.Length; k++)
+            var from = (int)(starts[i] * Rate);
+            var samples = (int)(lengths[i] * Rate);
+            var phase = 0.0;
+            for (var k = 0; k < samples && from + k < data.Length; k++)
             {
-                var u = k / (double)seconds;
-                // Like a phase accumulator: a click fires each time 'steady' passes 1. The rate is
-                // 8 to 30 per second, jittered ±30%.
-                steady += (start + (end - start) * u) * (1 + 0.3 * shake.Next()) / Rate;
-                if (steady >= 1) { steady -= 1; slopes[from + k] = Env(u, 0.2, 0.3) * R(r, 0.6, 1); }
+                var u = k / (double)samples;
+                // A click fires each time the phase passes 1. The rate is 8 to 30 per second,
+                // jittered ±30%.
+                phase += (start + (end - start) * u) * (1 + 0.3 * shake.Next()) / Rate;
+                if (phase >= 1) { phase -= 1; clicks[from + k] = Env(u, 0.2, 0.3) * R(r, 0.6, 1); }
             }
         }
         for (var i = 0; i < data.Length; i++)
         {
             // Two lightly damped resonators at hz and 2.1–2.6 × hz ring on each click.
-            n0 += a0 * b0; b0 += a0 * (slopes[i] - n0 - 0.03 * b0);
-            n1 += a1 * b1; b1 += a1 * (slopes[i] - n1 - 0.05 * b1);
+            n0 += a0 * b0; b0 += a0 * (clicks[i] - n0 - 0.03 * b0);
+            n1 += a1 * b1; b1 += a1 * (clicks[i] - n1 - 0.05 * b1);
             data[i] = (float)(b0 + 0.5 * b1);
         }
         Body(data, r, 0.5);
@@ -836,14 +835,14 @@ internal static class Synth
     // Slow drips.
     private static float[] Drip(Random r)
     {
-        var first = r.Next(2, 7);
-        var at = new double[first];
+        var drops = r.Next(2, 7);
+        var at = new double[drops];
         var t = 0.05;
-        for (var i = 0; i < first; i++) { at[i] = t; t += R(r, 0.6, 2.4); }
+        for (var i = 0; i < drops; i++) { at[i] = t; t += R(r, 0.6, 2.4); }
         var data = Buffer(t + 0.4);
         double haze = 0;
         var coef = 1 - Math.Exp(-2 * Math.PI * 3500 / Rate);
-        for (var i = 0; i < first; i++)
+        for (var i = 0; i < drops; i++)
         {
             var start = (int)(at[i] * Rate);
             var loudness = R(r, 0.5, 1.0);
@@ -899,11 +898,11 @@ internal static class Synth
         // under 60 ms.
         for (var i = 0; i < count; i++) { at[i] = t; t += irregular ? R(r, gapLow, gapHigh) : Math.Max(0.06, gap); gap *= growth; }
         // The half second after the last tick keeps each 25-sample burst inside the buffer.
-        var n = new double[(int)((t + 0.5) * Rate)];
+        var noise = new double[(int)((t + 0.5) * Rate)];
         for (var i = 0; i < count; i++)
         {
             var start = (int)(at[i] * Rate); var level = R(r, 0.5, 1.0);
-            for (var k = 0; k < 25; k++) n[start + k] = level * (r.NextDouble() * 2 - 1);
+            for (var k = 0; k < 25; k++) noise[start + k] = level * (r.NextDouble() * 2 - 1);
         }
         var low = R(r, fLow, fHigh);
         var high = low * R(r, 1.6, 2.3);
@@ -911,10 +910,10 @@ internal static class Synth
         var a1 = 2 * Math.Sin(Math.PI * high / Rate);
         double b0 = 0, d0 = 0;
         double b1 = 0, d1 = 0;
-        var data = new float[n.Length];
-        for (var i = 0; i < n.Length; i++)
+        var data = new float[noise.Length];
+        for (var i = 0; i < noise.Length; i++)
         {
-            var x = n[i];
+            var x = noise[i];
             b0 += a0 * d0; d0 += a0 * (x - b0 - damp * d0);
             b1 += a1 * d1; d1 += a1 * (x - b1 - 1.5 * damp * d1);
             data[i] = (float)(d0 + 0.3 * d1);
@@ -952,7 +951,7 @@ internal static class Synth
         for (var g = R(r, 1.3, 1.6); g > 0.5; g *= 0.85) { hits.Add(drum); drum += g; }
         var length = drum + 0.6;
         var n = (int)(length * Rate);
-        var clap = Buffer(drum + 0.6);
+        var clap = Buffer(length);
         for (var i = 0; i < hits.Count; i++) Thump(clap, hits[i], 60, 35, 0.12, 0.2 + 0.8 * i / Math.Max(1, hits.Count - 1));
         // The echo lengthens the claps, and Fit trims them back to n.
         clap = Fit(Room(clap, 0.85, 0.5), n);
@@ -1379,11 +1378,11 @@ internal static class Synth
     {
         var rise = x < attack ? x / attack : 1;
         var fall = x > 1 - release ? (1 - x) / release : 1;
-        var window_ = Math.Max(0, Math.Min(rise, fall));
+        var window = Math.Max(0, Math.Min(rise, fall));
         // Smoothstep of the linear ramp. For example, with attack 0.25 at x = 0.125 the ramp is
         // 0.5, and so is the result. When attack and release overlap, the smaller ramp wins and
         // the peak stays under 1.
-        return window_ * window_ * (3 - 2 * window_);
+        return window * window * (3 - 2 * window);
     }
 
     private static double Shape(int i, int n, double attack, double release) => Env(i / (double)n, attack, release);
