@@ -31,11 +31,11 @@ internal static class Lights
     internal static void Walk(Vector3 from, Vector3 to, float secondsPerStep)
     {
         if (!Plugin.LightFlicker.Value) return;
-        // One point every 3 m, between 2 and 7 of them. The minimum of 2 keeps lamps - 1 from
+        // One point every 3 m, between 2 and 7 of them. The minimum of 2 keeps points - 1 from
         // being zero. For example, 12 m gives 4 points, at 0, 1/3, 2/3 and the end.
-        int lamps = Mathf.Clamp(Mathf.RoundToInt(Vector3.Distance(from, to) / 3f), 2, 7);
-        for (int i = 0; i < lamps; i++)
-            Add(Vector3.Lerp(from, to, i / (float)(lamps - 1)), 3.5f, i * secondsPerStep,
+        int points = Mathf.Clamp(Mathf.RoundToInt(Vector3.Distance(from, to) / 3f), 2, 7);
+        for (int i = 0; i < points; i++)
+            Add(Vector3.Lerp(from, to, i / (float)(points - 1)), 3.5f, i * secondsPerStep,
                 secondsPerStep + 0.5f, 0.9f);
         Buzz(from, 0.6f);
     }

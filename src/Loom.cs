@@ -58,12 +58,12 @@ internal static class Loom
     /// closest is, and when one is stunned or leaves.</summary>
     static void Look()
     {
-        var shadows = EnemyDirector.instance;
-        if (shadows == null || shadows.enemiesSpawned == null) return;
+        var director = EnemyDirector.instance;
+        if (director == null || director.enemiesSpawned == null) return;
         EnemyShadow closest = null;
         float closestWant = 0, closestDist = 0, mostFlashes = 0;
         bool any = false, hunt = false, inSight = false, closestSeen = false;
-        foreach (var spawned in shadows.enemiesSpawned)
+        foreach (var spawned in director.enemiesSpawned)
         {
             if (spawned == null) continue;
             var shadow = Find(spawned);

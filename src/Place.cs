@@ -31,15 +31,15 @@ internal sealed class Place
         var place = new Place {id = id, name = letters};
 
         // The first entry of each group is the material; the rest are keywords for it.
-        foreach (var keyword in Materials)
+        foreach (var group in Materials)
         {
             // The search stops at the first match, so earlier groups win: a name containing
             // "minecraft" is wood, not earth, despite its "mine".
-            for (var i = 1; i < keyword.Length && place.material == "plain"; i++)
+            for (var i = 1; i < group.Length && place.material == "plain"; i++)
             {
-                if (lower.Contains(keyword[i]))
+                if (lower.Contains(group[i]))
                 {
-                    place.material = keyword[0];
+                    place.material = group[0];
                 }
             }
         }
