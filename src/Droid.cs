@@ -36,7 +36,7 @@ internal static class Droid
 
     private class Watch { public EnemyHealth health; public int last; public bool hurt; }
 
-    internal static void Apply(HarmonyLib.Harmony harmony)
+    internal static void Apply(Harmony harmony)
     {
         try
         {

@@ -1,7 +1,4 @@
-using System;
 using System.Collections.Generic;
-using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
 
 namespace GallaZo;

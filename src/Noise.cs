@@ -1,5 +1,4 @@
 using System;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 
@@ -11,7 +10,7 @@ namespace GallaZo;
 /// </summary>
 internal static class Noise
 {
-    internal static void Apply(HarmonyLib.Harmony harmony)
+    internal static void Apply(Harmony harmony)
     {
         try
         {

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
 
 namespace GallaZo
@@ -108,8 +106,8 @@ internal static class Phantoms
 	{
 		if (!Plugin.PhantomSounds.Value) return false;
 		FindVoices();
-		System.Collections.Generic.List<Voice> call = voices.FindAll(v => Calls.IsMatch(v.label));
-		System.Collections.Generic.List<Voice> pool = call.Count > 0 ? call : voices;
+		List<Voice> call = voices.FindAll(v => Calls.IsMatch(v.label));
+		List<Voice> pool = call.Count > 0 ? call : voices;
 		// With no monster sound at all, a door from further off takes its place.
 		if (pool.Count == 0) return TryDoor(12f, 22f, "phantom answer: a door");
 
@@ -553,7 +551,7 @@ internal class Figure
 	internal static Figure Make(EnemyParent model, Vector3 where)
 	{
 		if (model.Enemy == null || model.Enemy.CenterTransform == null) return null;
-		Transform body = (model.EnableObject != null ? model.EnableObject.transform : model.transform);
+		Transform body = model.EnableObject != null ? model.EnableObject.transform : model.transform;
 
 		// Stood on the ground under the model, not left floating.
 		Vector3 foot = model.Enemy.CenterTransform.position + Vector3.down;

@@ -1,4 +1,3 @@
-using System;
 
 namespace GallaZo;
 
@@ -24,7 +23,7 @@ internal sealed class Place
     internal double room = 0.55;
     internal bool damp;
 
-    internal static Place For(string? levelName, int id)
+    internal static Place For(string levelName, int id)
     {
         var letters = (levelName ?? "").Replace("Level - ", "").Trim();
         var lower = letters.ToLowerInvariant();
