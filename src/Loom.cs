@@ -149,7 +149,7 @@ internal static class Loom
         // 0.95 seen.
         float near = 1 - Mathf.InverseLerp(4f, HuntFar, metres);
         if (!seen) return Mathf.Lerp(0.25f, 0.5f, near * near);
-        return Mathf.Lerp(0.7f, 1.2f, near);
+        return Mathf.Lerp(0.7f, Lights.MostFlashes, near);
     }
 
     /// <summary>A shadow leaving: the drone sags, and its fall plays if one is ready.</summary>

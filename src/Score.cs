@@ -301,7 +301,7 @@ namespace GallaZo
 				// and 4 s of silence.
 				bool ready = ticks < 2 && spinAt <= 0f && Time.time >= spinReady && Time.time - levelStart > 60f
 				    && !meeting && Dread.Threat <= 0f && Dread.SinceSeen > 5f && !Dread.InTruck
-				    && !Held && Silent(4f);
+				    && !Held && Silent(Gap);
 				if (!ready)
 				{
 					// Turning round again while waiting pushes the next chance back.
@@ -477,7 +477,7 @@ namespace GallaZo
 			if (why == null || meeting || Dread.InTruck || Dread.Tension > 0.05f || Held) return false;
 			// Picked once and kept until a break happens, so the wait does not re-roll each frame.
 			if (breakAfter <= 0) breakAfter = Dread.Wait(80f, 160f);
-			if (Time.time - calmSince < breakAfter || !Silent(4f)) return false;
+			if (Time.time - calmSince < breakAfter || !Silent(Gap)) return false;
 			breakAfter = 0f;
 
 			bool played = false;
@@ -524,7 +524,7 @@ namespace GallaZo
 		// The world's own sound, chosen by what is around you. Silent while anything else is going on.
 		private static void Surroundings()
 		{
-			if (meeting || Dread.Tension > 0.1f || Held || !Silent(4f)) return;
+			if (meeting || Dread.Tension > 0.1f || Held || !Silent(Gap)) return;
 
 			if (Dread.Outdoors)
 			{
@@ -660,7 +660,7 @@ namespace GallaZo
 			Start(pool, m, g, level, tie, pan, why);
 			// data.Length / Synth.Rate is read as seconds: a 64000-long gesture is 2 s, and the next
 			// place sound waits 6 s.
-			placeAt = Time.time + 4f + g.data.Length / (float)Synth.Rate;
+			placeAt = Time.time + Gap + g.data.Length / (float)Synth.Rate;
 			return g.data.Length / (float)Synth.Rate;
 		}
 
