@@ -415,7 +415,7 @@ internal static class Phantoms
 
 	internal static bool ClearLine(Vector3 to)
 	{
-		return !Physics.Linecast(Dread.Eye, to, (int)SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore);
+		return !Physics.Linecast(Dread.Eye, to, SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore);
 	}
 
 	// Nothing in the way but the body itself and players.
@@ -425,7 +425,7 @@ internal static class Phantoms
 		float d = way.magnitude;
 		// A very short line counts as clear, which also avoids dividing by a near-zero length.
 		if (d < 0.05f) return true;
-		int mask = (int)SemiFunc.LayerMaskGetVisionObstruct() & ~LayerMask.GetMask("Player");
+		int mask = SemiFunc.LayerMaskGetVisionObstruct() & ~LayerMask.GetMask("Player");
 		// Shares the 16-slot buffer, so hits past 16 are not seen. Every returned hit is checked,
 		// not only the first, because RaycastNonAlloc does not return hits in order.
 		int count = Physics.RaycastNonAlloc(Dread.Eye, way / d, hits, d, mask, QueryTriggerInteraction.Ignore);
@@ -448,7 +448,7 @@ internal static class Phantoms
 		float d = way.magnitude;
 		// A line no longer than the slack counts as clear.
 		if (d <= slack) return true;
-		int mask = (int)SemiFunc.LayerMaskGetVisionObstruct() & ~LayerMask.GetMask("Player");
+		int mask = SemiFunc.LayerMaskGetVisionObstruct() & ~LayerMask.GetMask("Player");
 		int count = Physics.RaycastNonAlloc(Dread.Eye, way / d, hits, d, mask, QueryTriggerInteraction.Ignore);
 		for (int i = 0; i < count; i++)
 		{
@@ -556,7 +556,7 @@ internal class Figure
 		// Stood on the ground under the model, not left floating.
 		Vector3 foot = model.Enemy.CenterTransform.position + Vector3.down;
 		if (Physics.Raycast(model.Enemy.CenterTransform.position, Vector3.down, out RaycastHit floor, 5f,
-			(int)SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore))
+			SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore))
 			foot = floor.point;
 
 		GameObject r = new GameObject("GallaZo Figure");
