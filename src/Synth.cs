@@ -1305,10 +1305,10 @@ internal static class Synth
         var feedback = 0.7 + 0.15 * size;
         var damp = 0.35;
         int[] basePrime = { 810, 862, 927, 984 };
-        var lens = new float[4][];
+        var combs = new float[4][];
         var pos = new int[4];
         var dampA = new double[4];
-        for (var k = 0; k < 4; k++) lens[k] = new float[(int)(basePrime[k] * scale)];
+        for (var k = 0; k < 4; k++) combs[k] = new float[(int)(basePrime[k] * scale)];
         var a = new float[403];
         var b = new float[320];
         int ia = 0, ib = 0;
@@ -1318,7 +1318,7 @@ internal static class Synth
             double comb = 0;
             for (var k = 0; k < 4; k++)
             {
-                var line = lens[k];
+                var line = combs[k];
                 var cut = line[pos[k]];
                 // A one-pole lowpass in each feedback path, so the echo darkens as it repeats.
                 dampA[k] = cut * (1 - damp) + dampA[k] * damp;
