@@ -79,10 +79,12 @@ internal static class Loom
             float dist = Vector3.Distance(Dread.Eye, at);
 
             bool sees = dist < Far && Phantoms.OnScreen(at, -0.03f) && Phantoms.ClearLine(at, spawned.transform);
-            bool mine = shadow.playerTarget == PlayerAvatar.instance && HuntState(state);
+            // It may be after you in any state; it hunts you only in the hunting ones.
+            bool afterMe = shadow.playerTarget == PlayerAvatar.instance;
+            bool mine = afterMe && HuntState(state);
 
-            if (changed && state == EnemyShadow.State.Leaving && (sees || shadow.playerTarget == PlayerAvatar.instance)) Leaves();
-            if (changed && state == EnemyShadow.State.Stunned && (sees || shadow.playerTarget == PlayerAvatar.instance))
+            if (changed && state == EnemyShadow.State.Leaving && (sees || afterMe)) Leaves();
+            if (changed && state == EnemyShadow.State.Stunned && (sees || afterMe))
                 Plugin.Note("loom: stunned, its drone sags");
 
             // Louder the closer it is; a hunt is heard from farther off.
@@ -90,7 +92,7 @@ internal static class Loom
             // One only in sight, not hunting you, is heard at half the level.
             float wanted = mine ? Mathf.Lerp(0.3f, 1f, w) : sees ? Mathf.Lerp(0.3f, 1f, w) * 0.5f : 0;
             // A stunned hunter keeps only a low drone.
-            if (shadow.playerTarget == PlayerAvatar.instance && state == EnemyShadow.State.Stunned)
+            if (afterMe && state == EnemyShadow.State.Stunned)
                 wanted = 0.3f;
             if (state == EnemyShadow.State.Leaving || state == EnemyShadow.State.Despawning)
                 wanted = 0; // leaving or gone: no drone, whoever it was after
